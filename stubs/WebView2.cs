@@ -79,7 +79,7 @@ namespace Microsoft.Web.WebView2.Core
             _page.Text = string.Join(Environment.NewLine, Regex.Split(html, "<[^>]*>|\n")
                 .Select(line => WebUtility.HtmlDecode(line.Trim())).Where(line => line.Length > 0));
             _links.Items.Clear();
-            foreach (Match a in Regex.Matches(html, @"<a\s(?=[^>]*target=""_blank"")[^>]*href=""([^""]*)""", RegexOptions.IgnoreCase))
+            foreach (Match a in Regex.Matches(html, @"<a\s(?=[^>]*target=[""']_blank)[^>]*href=[""']([^""']*)", RegexOptions.IgnoreCase))
                 if (Uri.TryCreate(address, WebUtility.HtmlDecode(a.Groups[1].Value), out var link))
                     _links.Items.Add(link.AbsoluteUri);
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok });

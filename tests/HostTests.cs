@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -14,12 +16,29 @@ using Xunit;
 public class HostTests : IDisposable
 {
     private const string Port = "32177";
+    private const string App = "<h1>The app page</h1>";
+    /// Runs each window in turn on one STA thread: under Mono every
+    /// WinForms await resumes on the first thread that made a control.
+    private static readonly BlockingCollection<Action> Runs = new BlockingCollection<Action>();
     private readonly string _data = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+    private readonly ManualResetEventSlim _ended = new ManualResetEventSlim();
     private HttpListener? _server;
     private HostForm? _form;
-    private Thread? _ui;
 
-    static HostTests() { Environment.SetEnvironmentVariable("CH_PORT", Port); }
+    static HostTests()
+    {
+        Environment.SetEnvironmentVariable("CH_PORT", Port);
+        var ui = new Thread(() =>
+        {
+            foreach (var run in Runs.GetConsumingEnumerable())
+            {
+                run();
+                Application.DoEvents(); // takes the quit that Application.Exit leaves behind
+            }
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+    }
 
     public HostTests()
     {
@@ -28,15 +47,62 @@ public class HostTests : IDisposable
     }
 
     [Fact]
-    public void ShowsTheAppOnceTheServerAnswers()
+    public void ShowsTheSplashUntilTheServerAnswersThenTheApp()
     {
-        Serve(path => (200, "<h1>The app page</h1>"));
         Open();
-        Until(() => Page().Contains("The app page"));
+        Until(() => Page().Contains("CheckWrite is starting"));
         Assert.Equal("CheckWrite", On(() => _form!.Text));
         var settings = On(() => Web().CoreWebView2.Settings);
         Assert.False(settings.IsPasswordAutosaveEnabled || settings.AreDefaultContextMenusEnabled || settings.AreDevToolsEnabled || settings.IsStatusBarEnabled);
         Assert.True(Directory.Exists(Path.Combine(_data, "CheckWrite", "webview")));
+        Serve(path => (200, App));
+        Until(() => Page().Contains("The app page"));
+    }
+
+    [Fact]
+    public void AFailedLoadOfTheAppGoesBackToTheSplashAndLoadsAgain()
+    {
+        int loads = 0;
+        Serve(path => path == "/" && ++loads == 1 ? (500, "Server error") : (200, App));
+        Open();
+        Until(() => Page().Contains("The app page"));
+        Assert.Equal(2, loads);
+    }
+
+    [Fact]
+    public void NewWindowsForTheAppStayInTheWindowOthersDoNot()
+    {
+        string own = "http://127.0.0.1:" + Port + "/own", other = "http://localhost:" + Port + "/other";
+        Serve(path => (200, path != "/" ? path : "The app page<a href='" + own + "' target='_blank'>o</a><a target='_blank' href='" + other + "'>e</a>"));
+        Open();
+        Until(() => Page().Contains("The app page"));
+        Activate(other);
+        for (int i = 0; i < 10; i++, Thread.Sleep(100))
+            Assert.Contains("The app page", Page());
+        Activate(own);
+        Until(() => Page() == "/own");
+    }
+
+    [Fact]
+    public void ABrowserThatCannotStartEndsInAnErrorAndTheWindowCloses()
+    {
+        File.WriteAllText(Path.Combine(_data, "CheckWrite"), "");
+        Open();
+        Form? message = null;
+        Until(() => (message = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not HostForm && f.Text == "CheckWrite")) != null, 600);
+        message!.Invoke(new Action(message.Close));
+        Assert.True(_ended.Wait(10000));
+    }
+
+    [Fact]
+    public void AnUnusableUserDataFolderFallsBackToTheNext()
+    {
+        Directory.CreateDirectory(Path.Combine(_data, "CheckWrite"));
+        File.WriteAllText(Path.Combine(_data, "CheckWrite", "webview"), "");
+        Serve(path => (200, App));
+        Open();
+        Until(() => Page().Contains("The app page"));
+        Assert.True(Directory.Exists(Path.Combine(_data, "CheckWrite", "webview-alt")));
     }
 
     /// Answers every request with reply(path): a status and an HTML body.
@@ -54,8 +120,7 @@ public class HostTests : IDisposable
                     var ctx = server.GetContext();
                     var (status, html) = reply(ctx.Request.Url.AbsolutePath);
                     ctx.Response.StatusCode = status;
-                    var body = Encoding.UTF8.GetBytes(html);
-                    ctx.Response.Close(body, false);
+                    ctx.Response.Close(Encoding.UTF8.GetBytes(html), false);
                 }
             }
             catch (Exception) { } // the listener was stopped
@@ -65,14 +130,13 @@ public class HostTests : IDisposable
     private void Open()
     {
         using var loaded = new ManualResetEventSlim();
-        _ui = new Thread(() =>
+        Runs.Add(() =>
         {
             _form = new HostForm();
             _form.Load += (_, _) => loaded.Set();
             Application.Run(_form);
+            _ended.Set();
         });
-        _ui.SetApartmentState(ApartmentState.STA);
-        _ui.Start();
         Assert.True(loaded.Wait(20000));
     }
 
@@ -83,19 +147,27 @@ public class HostTests : IDisposable
     /// The text the window's browser control shows.
     private string Page() => On(() => Web().Controls.OfType<Label>().Single().Text);
 
-    private static void Until(Func<bool> done)
+    /// Activates a link listed in the view, as a double-click does.
+    private void Activate(string uri) => On(() =>
+    {
+        var links = Web().Controls.OfType<ListBox>().Single();
+        links.SelectedItem = uri;
+        return typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(links, new object[] { EventArgs.Empty });
+    });
+
+    private static void Until(Func<bool> done, int tenths = 200)
     {
         for (int i = 0; !done(); i++)
         {
-            Assert.True(i < 200, "timed out");
+            Assert.True(i < tenths, "timed out");
             Thread.Sleep(100);
         }
     }
 
     public void Dispose()
     {
-        if (_ui!.IsAlive) _form!.Invoke(new Action(_form.Close));
-        _ui.Join(10000);
+        if (!_ended.IsSet) _form!.Invoke(new Action(_form.Close));
+        _ended.Wait(10000);
         _server?.Close();
         Directory.Delete(_data, true);
     }
