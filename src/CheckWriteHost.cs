@@ -163,20 +163,21 @@ sealed class HostForm : Form
         _web.CoreWebView2.Navigate(LocalUrl);
     }
 
-    /// A destination outside the app's own address opens in the default browser;
+    /// A web destination outside the app's own address opens in the default browser;
     /// the app's own pages stay inside WebView2.
     private void OnNewWindowRequested(object? sender, CoreWebView2NewWindowRequestedEventArgs e)
     {
         e.Handled = true;
-        if (e.Uri.StartsWith(LocalUrl))
+        if (e.Uri == LocalUrl || e.Uri.StartsWith(LocalUrl + "/"))
             _web.CoreWebView2.Navigate(e.Uri);
-        else
+        else if (e.Uri.StartsWith("http://") || e.Uri.StartsWith("https://"))
             try { Process.Start(new ProcessStartInfo(e.Uri) { UseShellExecute = true }); } catch { }
     }
 
     private async void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
     {
-        if (!e.IsSuccess && _pendingUrl == LocalUrl)
+        if (e.IsSuccess) _pendingUrl = null;
+        if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && _pendingUrl == LocalUrl)
         {
             // A failed load of the app's own address is not final: give the
             // server a moment, then go back to the splash and the probe-driven wait.

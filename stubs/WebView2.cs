@@ -36,7 +36,10 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; internal set; }
+        public CoreWebView2WebErrorStatus WebErrorStatus { get; }
     }
+
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     public class CoreWebView2
     {
@@ -49,7 +52,6 @@ namespace Microsoft.Web.WebView2.Core
             _page = page;
             _links = links;
             _links.DoubleClick += (_, _) => OpenSelectedLink();
-            _links.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) OpenSelectedLink(); };
         }
 
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
@@ -85,7 +87,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok });
         }
 
-        /// A person activates a listed link by double-click or Enter.
+        /// A person activates a listed link by double-click.
         private void OpenSelectedLink()
         {
             if (_links.SelectedItem is string uri)

@@ -15,7 +15,7 @@ using Xunit;
 /// LocalApplicationData) in a temp folder.
 public class HostTests : IDisposable
 {
-    private const string Port = "32177";
+    private const string Port = "3217";
     private const string App = "<h1>The app page</h1>";
     /// Runs each window in turn on one STA thread: under Mono every
     /// WinForms await resumes on the first thread that made a control.
@@ -72,15 +72,17 @@ public class HostTests : IDisposable
     [Fact]
     public void NewWindowsForTheAppStayInTheWindowOthersDoNot()
     {
-        string own = "http://127.0.0.1:" + Port + "/own", other = "http://localhost:" + Port + "/other";
-        Serve(path => (200, path != "/" ? path : "The app page<a href='" + own + "' target='_blank'>o</a><a target='_blank' href='" + other + "'>e</a>"));
+        string own = "http://127.0.0.1:" + Port + "/own", other = "http://localhost:" + Port + "/other", otherPort = "http://127.0.0.1:" + Port + "0/other";
+        Serve(path => (path == "/own" ? 404 : 200, (path == "/" ? App : path) + string.Concat(new[] { own, other, otherPort }.Select(uri => "<a target='_blank' href='" + uri + "'></a>"))));
         Open();
         Until(() => Page().Contains("The app page"));
-        Activate(other);
-        for (int i = 0; i < 10; i++, Thread.Sleep(100))
-            Assert.Contains("The app page", Page());
         Activate(own);
         Until(() => Page() == "/own");
+        // A failed page after the app loaded stays; other hosts and ports go out.
+        Activate(other);
+        Activate(otherPort);
+        for (int i = 0; i < 10; i++, Thread.Sleep(100))
+            Assert.Equal("/own", Page());
     }
 
     [Fact]
