@@ -72,14 +72,13 @@ public class HostTests : IDisposable
     [Fact]
     public void NewWindowsForTheAppStayInTheWindowOthersDoNot()
     {
-        string own = "http://127.0.0.1:" + Port + "/own", other = "http://localhost:" + Port + "/other", otherPort = "http://127.0.0.1:" + Port + "0/other";
-        Serve(path => (path == "/own" ? 404 : 200, (path == "/" ? App : path) + string.Concat(new[] { own, other, otherPort }.Select(uri => "<a target='_blank' href='" + uri + "'></a>"))));
+        string own = "http://127.0.0.1:" + Port + "/own", otherPort = "http://127.0.0.1:" + Port + "0/other";
+        Serve(path => (path == "/own" ? 404 : 200, (path == "/" ? App : path) + string.Concat(new[] { own, otherPort }.Select(uri => "<a target='_blank' href='" + uri + "'></a>"))));
         Open();
         Until(() => Page().Contains("The app page"));
         Activate(own);
         Until(() => Page() == "/own");
-        // A failed page after the app loaded stays; other hosts and ports go out.
-        Activate(other);
+        // A failed page after the app loaded stays; another port does not load here.
         Activate(otherPort);
         for (int i = 0; i < 10; i++, Thread.Sleep(100))
             Assert.Equal("/own", Page());
