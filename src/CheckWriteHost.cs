@@ -24,8 +24,7 @@ static class Program
         Application.SetCompatibleTextRenderingDefault(false);
         // One window at a time: a second launch hands focus to the running host
         // instead of opening a duplicate WebView2.
-        bool created;
-        using var mutex = new System.Threading.Mutex(true, "CheckWrite.HostWindow", out created);
+        using var mutex = new System.Threading.Mutex(true, "CheckWrite.HostWindow", out bool created);
         if (!created)
         {
             foreach (var p in Process.GetProcessesByName("CheckWriteHost"))
